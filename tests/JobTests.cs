@@ -23,6 +23,7 @@ namespace iNotesHelperSetup.Tests
         string DesktopLink => Path.Combine(home, "Desktop", "iNotesHelper.lnk");
         string RegistryEntry => Path.Combine(home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/inoteshelper");
         string Log => File.ReadAllText(Path.Combine(home, "iNotesHelper_Setup.log"));
+        string StubLog => Path.Combine(home, "iNotesHelper_stub.log");
 
         int Setup(string args)
         {
@@ -41,9 +42,8 @@ namespace iNotesHelperSetup.Tests
         /// <summary>Lines the stand-in main program wrote, one a start, waited for since it runs on its own.</summary>
         string[] MainProgramRuns(int count)
         {
-            var path = Path.Combine(home, "iNotesHelper_stub.log");
-            for (int i = 0; i < 100 && (!File.Exists(path) || File.ReadAllLines(path).Length < count); i++) Thread.Sleep(200);
-            return File.Exists(path) ? File.ReadAllLines(path) : new string[0];
+            for (int i = 0; i < 100 && (!File.Exists(StubLog) || File.ReadAllLines(StubLog).Length < count); i++) Thread.Sleep(200);
+            return File.Exists(StubLog) ? File.ReadAllLines(StubLog) : new string[0];
         }
 
         /// <summary>Reads target, working directory and arguments back out of a .lnk (MS-SHLLINK).</summary>
@@ -86,7 +86,9 @@ namespace iNotesHelperSetup.Tests
             Assert.False(File.Exists(DesktopLink));
             Assert.False(File.Exists(CwdLink));
             Assert.False(Directory.Exists(RegistryEntry));
-            Assert.Empty(MainProgramRuns(0));
+            // 不等满 20 秒：程序若被启动，3 秒内就会写下一行
+            Thread.Sleep(3000);
+            Assert.False(File.Exists(StubLog), "/norun must not start the main program");
         }
 
         [Fact]
