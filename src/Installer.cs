@@ -251,7 +251,8 @@ namespace iNotesHelperSetup
             }
 
             // 2) 目录
-            Directory.CreateDirectory(o.Dir);
+            try { Directory.CreateDirectory(o.Dir); }
+            catch (Exception ex) { r.Message = "无法创建安装目录：" + ex.Message; return r; }
             report(2, "准备安装到 " + o.Dir);
 
             // 3) 解压内嵌的 payload.zip
@@ -383,7 +384,7 @@ namespace iNotesHelperSetup
 
 一、安装位置
   本目录。安装器已创建快捷方式：开始菜单（iNotesHelper）、桌面（可选）、开机启动（可选）。
-  卸载：运行本目录下的 iNotesHelper_Setup.exe /uninstall，或在「设置 → 应用」里卸载。
+  卸载：运行本目录下的 iNotesHelper_Setup.exe /uninstall /dir=""" + dir + @"""，或在「设置 → 应用」里卸载。
 
 二、首次使用要设置的项（双击 iNotesHelper.exe 打开设置页）
   1. 端口：默认 49464，被占用时改成别的（Quicker 动作里的回调地址要同步改）。
@@ -429,8 +430,9 @@ namespace iNotesHelperSetup
                 key.SetValue("Publisher", "brataLia");
                 key.SetValue("InstallLocation", dir);
                 key.SetValue("DisplayIcon", Path.Combine(dir, "iNotesHelper_Setup.exe"));
-                // The path is quoted because the install directory may contain spaces.
-                key.SetValue("UninstallString", "\"" + Path.Combine(dir, "iNotesHelper_Setup.exe") + "\" /uninstall");
+                // The paths are quoted because the install directory may contain spaces; /dir
+                // passes it on, or uninstall would clear the default directory instead.
+                key.SetValue("UninstallString", "\"" + Path.Combine(dir, "iNotesHelper_Setup.exe") + "\" /uninstall /dir=\"" + dir + "\"");
                 key.SetValue("NoModify", 1, RegistryValueKind.DWord);
                 key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
             }
@@ -444,8 +446,8 @@ namespace iNotesHelperSetup
         }
 
         /// <summary>
-        /// Uses o.Dir, so an install made with /dir must be uninstalled with the same /dir or only
-        /// the default directory is cleared.
+        /// Uses o.Dir, so an install made with /dir must be uninstalled with the same /dir, as the
+        /// uninstall entry and 使用说明.txt give it, or only the default directory is cleared.
         /// </summary>
         public static Result Uninstall(Options o, Action<int, string> progress = null)
         {

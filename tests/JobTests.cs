@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using iNotesHelperSetup;
 using Xunit;
 
@@ -113,7 +114,9 @@ namespace iNotesHelperSetup.Tests
             var config = Directory.CreateDirectory(Path.Combine(home, ".local/share/iNotesHelper")).FullName;
             Assert.Equal(0, Setup("/silent \"/dir=" + App + "\""));
 
-            Assert.Equal(0, Setup("/silent /uninstall \"/dir=" + App + "\""));
+            // 像「设置 → 应用」那样执行登记的卸载命令（加 /silent 免开窗口）
+            var command = XDocument.Load(Path.Combine(RegistryEntry, "values.xml")).Root.Elements().Single(v => (string)v.Attribute("name") == "UninstallString").Value;
+            Assert.Equal(0, Setup("/silent " + command.Substring(command.IndexOf("\" ") + 2)));
             Assert.False(Directory.Exists(App));
             Assert.False(File.Exists(DesktopLink));
             Assert.False(File.Exists(CwdLink));
@@ -131,6 +134,10 @@ namespace iNotesHelperSetup.Tests
 
             Assert.Equal(2, Setup("/silent \"/dir=" + App + "\""));
             Assert.Contains("失败：解压程序文件失败", Log);
+
+            File.WriteAllText(Path.Combine(home, "file"), "");
+            Assert.Equal(2, Setup("/silent \"/dir=" + Path.Combine(home, "file", "sub") + "\""));
+            Assert.Contains("失败：无法创建安装目录", Log);
         }
 
         [Fact]
