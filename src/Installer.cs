@@ -223,7 +223,7 @@ namespace iNotesHelperSetup
         {
             // If listing processes throws, it is treated as none running so shutdown does not
             // block forever.
-            try { return Process.GetProcessesByName(Installer.AppName).Length > 0; }
+            try { return Process.GetProcessesByName(AppName).Length > 0; }
             catch { return false; }
         }
 
@@ -244,7 +244,7 @@ namespace iNotesHelperSetup
             Action<int, string> report = progress ?? ((p, m) => Options.Log(m));
 
             // 1) 停掉正在运行的旧版本
-            if (!Installer.TryShutdownRunning(TimeSpan.FromSeconds(8)))
+            if (!TryShutdownRunning(TimeSpan.FromSeconds(8)))
             {
                 r.Message = "iNotesHelper 正在运行且没有退出。\r\n请先右键任务栏托盘里的 iNotesHelper 图标选择退出，然后重新安装。";
                 return r;
@@ -299,7 +299,7 @@ namespace iNotesHelperSetup
 
                 if (o.RunAfter)
                 {
-                    var exe = Path.Combine(o.Dir, Installer.MainExe);
+                    var exe = Path.Combine(o.Dir, MainExe);
                     try
                     {
                         var psi = new ProcessStartInfo(exe) { WorkingDirectory = o.Dir, UseShellExecute = true };
@@ -423,7 +423,7 @@ namespace iNotesHelperSetup
 
         static void WriteUninstallRegistry(string dir)
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(UninstallRoot + "\\" + Installer.AppName))
+            using (var key = Registry.CurrentUser.CreateSubKey(UninstallRoot + "\\" + AppName))
             {
                 key.SetValue("DisplayName", AppName);
                 key.SetValue("DisplayVersion", AppVersion);
@@ -442,7 +442,7 @@ namespace iNotesHelperSetup
         {
             // The false argument makes a missing key a no-op; any other failure is ignored so
             // uninstall and /noreg runs continue.
-            try { Registry.CurrentUser.DeleteSubKeyTree(UninstallRoot + "\\" + Installer.AppName, false); } catch { }
+            try { Registry.CurrentUser.DeleteSubKeyTree(UninstallRoot + "\\" + AppName, false); } catch { }
         }
 
         /// <summary>
@@ -494,7 +494,7 @@ namespace iNotesHelperSetup
             // 4) 用户配置（需要时）
             if (!o.KeepConfig)
             {
-                var cfg = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Installer.AppName);
+                var cfg = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppName);
                 try { if (Directory.Exists(cfg)) Directory.Delete(cfg, true); } catch (Exception ex) { Options.Log("删除配置失败：" + ex.Message); }
             }
 
