@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -140,17 +141,17 @@ namespace iNotesHelperSetup
         const string WindowTitle = "WndProc_Window_brataLia";
         const int WM_COPYDATA = 0x004A;
 
-        [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
 
-        [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, ref COPYDATASTRUCT lParam);
 
         /// <summary>
         /// Sequential layout mirrors the Win32 COPYDATASTRUCT so SendMessage can pass it by
         /// reference.
         /// </summary>
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential)]
         struct COPYDATASTRUCT
         {
             public IntPtr dwData;
@@ -187,17 +188,17 @@ namespace iNotesHelperSetup
                 // The payload is UTF-16 and cbData is its byte count, with no terminator, so the
                 // receiver must decode exactly cbData bytes as Unicode.
                 var bytes = Encoding.Unicode.GetBytes(json);
-                var cds = new COPYDATASTRUCT { dwData = IntPtr.Zero, cbData = bytes.Length, lpData = System.Runtime.InteropServices.Marshal.AllocHGlobal(bytes.Length) };
+                var cds = new COPYDATASTRUCT { dwData = IntPtr.Zero, cbData = bytes.Length, lpData = Marshal.AllocHGlobal(bytes.Length) };
                 try
                 {
-                    System.Runtime.InteropServices.Marshal.Copy(bytes, 0, cds.lpData, bytes.Length);
+                    Marshal.Copy(bytes, 0, cds.lpData, bytes.Length);
                     // SendMessage is synchronous, so the buffer stays valid until the receiver has
                     // handled the message and can be freed right after.
                     SendMessage(window, WM_COPYDATA, IntPtr.Zero, ref cds);
                 }
                 finally
                 {
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(cds.lpData);
+                    Marshal.FreeHGlobal(cds.lpData);
                 }
             }
             catch (Exception ex)
