@@ -1,8 +1,5 @@
 using System;
-using System.IO.Compression;
-using System.Linq;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace iNotesHelperSetup
 {
